@@ -1,5 +1,5 @@
 using AuraServiceLib;
-using AsusAuraAnimation;
+using BriveriaAuraAnimation;
 using UnityEngine;
 
 namespace MelbeTec

@@ -3,7 +3,7 @@ using System.Threading;
 using System.Collections.Generic;
 using System.Drawing;
 using AuraServiceLib;
-using AsusAuraAnimation;
+using BriveriaAuraAnimation;
 
 namespace MelbeTec
 {

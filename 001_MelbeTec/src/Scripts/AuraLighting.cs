@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Threading;
 using System.IO;
 using UnityEngine;
+using Object = System.Object;
 
-using AuraLightingMgr;
 using MelbeTec;
 
 namespace MelbeTec
@@ -23,7 +23,7 @@ namespace MelbeTec
     public class AuraLighting
     {
         #region DeviceType
-        public const uint DEVTYPE_NBKEYBOARD = 0x82000;
+        public const uint DEVTYPE_NBKEYBOARD = 0x81000;
         public const uint DEVTYPE_KEYBOARD = 0x80000;
         public const uint DEVTYPE_ALL = 0x0;
         public const uint DEVTYPE_MOTHERBOARD = 0x10000;
@@ -36,7 +36,7 @@ namespace MelbeTec
         public const uint DEVTYPE_EXTHD = 0x60000;
         public const uint DEVTYPE_EXTBD = 0x61000;
         public const uint DEVTYPE_DRAM = 0x70000;
-        public const uint DEVTYPE_NBKEYBOARD4ZONE = 0x82001;
+        public const uint DEVTYPE_NBKEYBOARD4ZONE = 0x81001;
         public const uint DEVTYPE_MOUSE = 0x90000;
         public const uint DEVTYPE_CHASSIS = 0xB0000;
         public const uint DEVTYPE_PROJECTOR = 0xC0000;
@@ -141,7 +141,7 @@ namespace MelbeTec
             lightObjt.DevType = devtype;
             lightObjt.LightingType = 2; // GIF
             lightObjt.KeepTime = keeptime;
-            lightObjt.GifFile = Application.streamingAssetsPath + @"\" + filename + ".gif";
+            lightObjt.GifFile = Path.Combine(Application.streamingAssetsPath, filename + ".gif");
 
             ThreadPool.QueueUserWorkItem(AuraLightingThread, lightObjt);
         }

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using AuraServiceLib;
 using Microsoft.Win32;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace MelbeTec
 {
