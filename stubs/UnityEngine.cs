@@ -39,11 +39,49 @@ namespace UnityEngine
         public static Color black { get { return new Color(0, 0, 0, 1); } }
     }
 
+    public class Object
+    {
+        public string name { get; set; }
+    }
+
+    public enum LogType { Error = 0, Warning = 2, Log = 3 }
+
+    // Unity's console: each message with its level. The context only picks an object out in the editor.
     public static class Debug
     {
         public static void Log(object message)
         {
-            Console.WriteLine(message);
+            Write(LogType.Log, message);
+        }
+
+        public static void Log(object message, Object context)
+        {
+            Write(LogType.Log, message);
+        }
+
+        public static void LogWarning(object message)
+        {
+            Write(LogType.Warning, message);
+        }
+
+        public static void LogWarning(object message, Object context)
+        {
+            Write(LogType.Warning, message);
+        }
+
+        public static void LogError(object message)
+        {
+            Write(LogType.Error, message);
+        }
+
+        public static void LogError(object message, Object context)
+        {
+            Write(LogType.Error, message);
+        }
+
+        private static void Write(LogType type, object message)
+        {
+            Console.WriteLine(type + ": " + message);
         }
     }
 
