@@ -49,32 +49,17 @@ namespace UnityEngine
     // Unity's console: each message with its level. The context only picks an object out in the editor.
     public static class Debug
     {
-        public static void Log(object message)
+        public static void Log(object message, Object context = null)
         {
             Write(LogType.Log, message);
         }
 
-        public static void Log(object message, Object context)
-        {
-            Write(LogType.Log, message);
-        }
-
-        public static void LogWarning(object message)
+        public static void LogWarning(object message, Object context = null)
         {
             Write(LogType.Warning, message);
         }
 
-        public static void LogWarning(object message, Object context)
-        {
-            Write(LogType.Warning, message);
-        }
-
-        public static void LogError(object message)
-        {
-            Write(LogType.Error, message);
-        }
-
-        public static void LogError(object message, Object context)
+        public static void LogError(object message, Object context = null)
         {
             Write(LogType.Error, message);
         }
