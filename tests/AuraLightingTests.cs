@@ -78,7 +78,17 @@ public class AuraLightingTests
         AuraLighting.deinit();
         Assert.False(AuraSdkClass.HasControl);
 
-        Start();
+        // A game that ships no GIFs has no StreamingAssets folder.
+        string hidden = Application.streamingAssetsPath + ".hidden";
+        Directory.Move(Application.streamingAssetsPath, hidden);
+        try
+        {
+            Start();
+        }
+        finally
+        {
+            Directory.Move(hidden, Application.streamingAssetsPath);
+        }
         Assert.True(AuraSdkClass.HasControl);
         Assert.Equal(new uint[] { NB, MOUSE }, Service.GetEnumerateDevice().Select(d => d.devType));
     }
@@ -161,13 +171,18 @@ public class AuraLightingTests
     }
 
     [Fact]
-    public void PlayGIFPlaysItsFramesOnTheKeyboardThenBlack()
+    public void PlayGIFPlaysItsFramesOnTheDeviceThenBlack()
     {
         Reset();
         AuraLighting.PlayGIF(NB, "blink", 1000);
         WaitFor(() => All(keyboard, Red));
         WaitFor(() => All(keyboard, Blue));
         WaitFor(() => All(keyboard, Black));
+
+        AuraLighting.PlayGIF(MOUSE, "blink", 1000);
+        WaitFor(() => All(mouse, Red));
+        WaitFor(() => All(mouse, Blue));
+        WaitFor(() => All(mouse, Black));
     }
 
     [Fact]

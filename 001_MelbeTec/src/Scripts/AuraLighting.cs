@@ -69,6 +69,12 @@ namespace MelbeTec
             DevTypeLock.Add(0, AllLock);
             DevTypeLock.Add(DEVTYPE_NBKEYBOARD, NBKBLock);
             DevTypeLock.Add(DEVTYPE_KEYBOARD, KBLock);
+            foreach (uint devtype in new uint[] { DEVTYPE_MOTHERBOARD, DEVTYPE_MOTHERBOARDLEDSTRIP, DEVTYPE_AIOPC, DEVTYPE_VGA, DEVTYPE_DISPLAY, DEVTYPE_HEADSET, DEVTYPE_MICROPHONE,
+                                                  DEVTYPE_EXTHD, DEVTYPE_EXTBD, DEVTYPE_DRAM, DEVTYPE_NBKEYBOARD4ZONE, DEVTYPE_MOUSE, DEVTYPE_CHASSIS, DEVTYPE_PROJECTOR })
+            {
+                WaitSignal.Add(devtype, new ManualResetEvent(false));
+                DevTypeLock.Add(devtype, new Object());
+            }
             LoadDone = new ManualResetEvent(false);
             LoadDone.Reset();
         }
@@ -90,7 +96,7 @@ namespace MelbeTec
             var isnbkb = Instance.auraService.IsPerkeyDevice(DEVTYPE_NBKEYBOARD);
             var iskb = Instance.auraService.IsPerkeyDevice(DEVTYPE_KEYBOARD);
 
-            var filesname = Directory.GetFiles(Application.streamingAssetsPath, "*.gif", SearchOption.TopDirectoryOnly);
+            var filesname = Directory.Exists(Application.streamingAssetsPath) ? Directory.GetFiles(Application.streamingAssetsPath, "*.gif", SearchOption.TopDirectoryOnly) : new String[0];
             foreach (var file in filesname)
             {
                 if(isnbkb)
