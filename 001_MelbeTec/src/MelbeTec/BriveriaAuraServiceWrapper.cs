@@ -80,7 +80,7 @@ namespace MelbeTec
         private UInt16[] AuraKeyTable;
         private bool IsTakeSDKToken;
 
-        private static int DEBUG_LEVEL = 3;
+        private static int DEBUG_LEVEL = DEBUG_DEBUG;
 
         [DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
         public static extern bool DeleteObject(IntPtr hObject);
@@ -144,7 +144,7 @@ namespace MelbeTec
                 {
                     UnityEngine.Debug.Log("[Aura Unity Plugin] " + ex2.ToString());
                     System.Diagnostics.Debug.WriteLine("[Aura Unity Plugin] " + ex2.ToString());
-                    ret = 5;
+                    ret = DEBUG_CRITICAL;
                 }
             }
 
@@ -211,7 +211,7 @@ namespace MelbeTec
         private void EnumerateDev()
         {
             OUTPUT_LOG(DEBUG_DEBUG, "EnumerateDev: Before m_sdk.Enumerate(0)");
-            this.m_syncdevices = this.m_sdk.Enumerate(0x0);
+            this.m_syncdevices = this.m_sdk.Enumerate(DEVTYPE_ALL);
             OUTPUT_LOG(DEBUG_DEBUG, "EnumerateDev: After m_sdk.Enumerate(0)");
 
             devList.Clear();

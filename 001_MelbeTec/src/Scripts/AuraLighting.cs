@@ -12,7 +12,7 @@ namespace MelbeTec
     public class AuraObject
     {
         public int LightingType = 0;
-        public UInt32 DevType = 0; // DEVTYPE_ALL;
+        public UInt32 DevType = AuraLighting.DEVTYPE_ALL;
         public int KeepTime = 1000;
         public Color KeepColor = Color.white;
         public string GifFile = null;
@@ -60,13 +60,13 @@ namespace MelbeTec
             DevTypeLock = new Dictionary<uint, Object>();
 
             var resetEvent_all = new ManualResetEvent(false);
-            WaitSignal.Add(0, resetEvent_all);
+            WaitSignal.Add(DEVTYPE_ALL, resetEvent_all);
             var resetEvent_nbkb = new ManualResetEvent(false);
             WaitSignal.Add(DEVTYPE_NBKEYBOARD, resetEvent_nbkb);
             var resetEvent_kb = new ManualResetEvent(false);
             WaitSignal.Add(DEVTYPE_KEYBOARD, resetEvent_kb);
 
-            DevTypeLock.Add(0, AllLock);
+            DevTypeLock.Add(DEVTYPE_ALL, AllLock);
             DevTypeLock.Add(DEVTYPE_NBKEYBOARD, NBKBLock);
             DevTypeLock.Add(DEVTYPE_KEYBOARD, KBLock);
             foreach (uint devtype in new uint[] { DEVTYPE_MOTHERBOARD, DEVTYPE_MOTHERBOARDLEDSTRIP, DEVTYPE_AIOPC, DEVTYPE_VGA, DEVTYPE_DISPLAY, DEVTYPE_HEADSET, DEVTYPE_MICROPHONE,
@@ -159,12 +159,12 @@ namespace MelbeTec
             AuraObject lightObjt = (AuraObject)obj;
 
             Instance.WaitSignal[lightObjt.DevType].Set();
-            BriveriaAuraService.OUTPUT_LOG(1, string.Format("{1} : DevType: 0x{0:X} signal set", lightObjt.DevType, Thread.CurrentThread.ManagedThreadId));
+            BriveriaAuraService.OUTPUT_LOG(BriveriaAuraService.DEBUG_INFO, string.Format("{1} : DevType: 0x{0:X} signal set", lightObjt.DevType, Thread.CurrentThread.ManagedThreadId));
             var DevLock = Instance.DevTypeLock[lightObjt.DevType];
             Monitor.Enter(DevLock);
             try
             {
-                BriveriaAuraService.OUTPUT_LOG(1, string.Format("{1} : DevType: 0x{0:X} Lock entry", lightObjt.DevType, Thread.CurrentThread.ManagedThreadId));
+                BriveriaAuraService.OUTPUT_LOG(BriveriaAuraService.DEBUG_INFO, string.Format("{1} : DevType: 0x{0:X} Lock entry", lightObjt.DevType, Thread.CurrentThread.ManagedThreadId));
                 Instance.WaitSignal[lightObjt.DevType].Reset();
                 switch (lightObjt.LightingType)
                 {
@@ -194,7 +194,7 @@ namespace MelbeTec
                             Instance.auraService.UpdateDevAnimation(lightObjt.DevType);
                             if (Instance.WaitSignal[lightObjt.DevType].WaitOne((int)(1000 / framerate)))
                             {
-                                BriveriaAuraService.OUTPUT_LOG(1, string.Format("{1} : DevType: 0x{0:X} Signel been trigger", lightObjt.DevType, Thread.CurrentThread.ManagedThreadId));
+                                BriveriaAuraService.OUTPUT_LOG(BriveriaAuraService.DEBUG_INFO, string.Format("{1} : DevType: 0x{0:X} Signel been trigger", lightObjt.DevType, Thread.CurrentThread.ManagedThreadId));
                                 break;
                             }
                         }
@@ -215,7 +215,7 @@ namespace MelbeTec
             {
                 Monitor.Exit(DevLock);
             }
-            BriveriaAuraService.OUTPUT_LOG(1, string.Format("{1} : DevType: 0x{0:X} Lock leave", lightObjt.DevType, Thread.CurrentThread.ManagedThreadId));
+            BriveriaAuraService.OUTPUT_LOG(BriveriaAuraService.DEBUG_INFO, string.Format("{1} : DevType: 0x{0:X} Lock leave", lightObjt.DevType, Thread.CurrentThread.ManagedThreadId));
         }
         #endregion
     }
