@@ -187,9 +187,7 @@ namespace MelbeTec
             {
                 try
                 {
-                    AuraDev temp;
-
-                    temp = auraDev.ApplyQueue.Dequeue();
+                    auraDev.ApplyQueue.Dequeue();
 
                     if (!Instance.IsTakeSDKToken)
                     {
@@ -242,7 +240,7 @@ namespace MelbeTec
                 auraDev.LayerTable = new Dictionary<string, BriveriaAuraAnimation.IAuraLayer>();
                 auraDev.ApplyLock = new object();
                 auraDev.ApplyThread = new Thread(ApplyThread);
-                auraDev.ApplyQueue = new System.Collections.Generic.Queue<AuraDev>(4096);
+                auraDev.ApplyQueue = new Queue<AuraDev>(4096);
 
 
 
@@ -255,7 +253,7 @@ namespace MelbeTec
                 for (int y = 0; y < MAX_KEY_DEFINE; y++)
                     auraDev.keyLocation[y] = new System.Drawing.Point(0, 0);
 
-                auraDev.animation.init((int)auraDev.width, (int)auraDev.height);
+                auraDev.animation.init(auraDev.width, auraDev.height);
 
                 UInt32 lightcount = 0;
 
@@ -648,7 +646,7 @@ namespace MelbeTec
                 if (dev.devType == devType)
                 {
                     UnityEngine.Color[] colors;
-                    colors = ScaleTexture(captureTexture, (int)dev.width, (int)dev.height, FilterMode.Trilinear).GetPixels();
+                    colors = ScaleTexture(captureTexture, dev.width, dev.height, FilterMode.Trilinear).GetPixels();
                     for (uint y = 0; y < dev.height; y++)
                     {
                         for (uint x = 0; x < dev.width; x++)

@@ -5,8 +5,6 @@ using System.IO;
 using UnityEngine;
 using Object = System.Object;
 
-using MelbeTec;
-
 namespace MelbeTec
 {
     public class AuraObject
@@ -59,12 +57,9 @@ namespace MelbeTec
             WaitSignal = new Dictionary<uint, ManualResetEvent>();
             DevTypeLock = new Dictionary<uint, Object>();
 
-            var resetEvent_all = new ManualResetEvent(false);
-            WaitSignal.Add(DEVTYPE_ALL, resetEvent_all);
-            var resetEvent_nbkb = new ManualResetEvent(false);
-            WaitSignal.Add(DEVTYPE_NBKEYBOARD, resetEvent_nbkb);
-            var resetEvent_kb = new ManualResetEvent(false);
-            WaitSignal.Add(DEVTYPE_KEYBOARD, resetEvent_kb);
+            WaitSignal.Add(DEVTYPE_ALL, new ManualResetEvent(false));
+            WaitSignal.Add(DEVTYPE_NBKEYBOARD, new ManualResetEvent(false));
+            WaitSignal.Add(DEVTYPE_KEYBOARD, new ManualResetEvent(false));
 
             DevTypeLock.Add(DEVTYPE_ALL, AllLock);
             DevTypeLock.Add(DEVTYPE_NBKEYBOARD, NBKBLock);
@@ -192,7 +187,7 @@ namespace MelbeTec
                         for (int i = 0; i < lightObjt.KeepTime * framerate / 1000; i++)
                         {
                             Instance.auraService.UpdateDevAnimation(lightObjt.DevType);
-                            if (Instance.WaitSignal[lightObjt.DevType].WaitOne((int)(1000 / framerate)))
+                            if (Instance.WaitSignal[lightObjt.DevType].WaitOne(1000 / framerate))
                             {
                                 BriveriaAuraService.OUTPUT_LOG(BriveriaAuraService.DEBUG_INFO, string.Format("{1} : DevType: 0x{0:X} Signel been trigger", lightObjt.DevType, Thread.CurrentThread.ManagedThreadId));
                                 break;
