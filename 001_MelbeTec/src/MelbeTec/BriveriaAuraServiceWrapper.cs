@@ -19,7 +19,7 @@ namespace MelbeTec
         private static BriveriaAuraService Instance;
 
         private const String OBJECT_STRING = "AsRogAuraService.ServiceMediator";
-        private const String AURASDK_CLDID = "{05921124-5057-483E-A037-E9497B523590}";
+        private const String AURASDK_CLSID = "{05921124-5057-483E-A037-E9497B523590}";
         private const String AURASDK_PROGID = "aura.sdk.1";
         private const String SET_LUA_SCRIPT_PATH = "set_Lua_Script";
         private const String SET_XML_SCRIPT_FUNC = "set_XmlGameScript";
@@ -101,7 +101,7 @@ namespace MelbeTec
             IsTakeSDKToken = false;
 
             AuraKeyTable = new UInt16[MAX_KEY_DEFINE];
-            ContructAuraKeyTable();
+            ConstructAuraKeyTable();
 
             try
             {
@@ -712,7 +712,7 @@ namespace MelbeTec
         }
 
 
-        private void ContructAuraKeyTable()
+        private void ConstructAuraKeyTable()
         {
             int i;
 
